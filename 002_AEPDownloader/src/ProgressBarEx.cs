@@ -1,0 +1,64 @@
+using System;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace AEPDownloader
+{
+    public class ProgressBarEx : ProgressBar
+    {
+        private string _text = string.Empty;
+
+        /// <summary>
+        /// Hides the base Text; setting an unchanged value skips the repaint.
+        /// </summary>
+        public String Text
+        {
+            get { return _text; }
+            set
+            {
+                if (value != _text)
+                {
+                    _text = value;
+                    Invalidate();
+                }
+            }
+        }
+
+        public ProgressBarEx()
+        {
+            // Custom painting is turned on only under visual styles; without them the stock bar
+            // draws itself and the caption is not shown.
+            if (Application.RenderWithVisualStyles)
+            {
+                SetStyle(ControlStyles.UserPaint, true);
+                SetStyle(ControlStyles.AllPaintingInWmPaint, true);
+                SetStyle(ControlStyles.OptimizedDoubleBuffer, true);
+            }
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+
+            if (Application.RenderWithVisualStyles)
+            {
+                ProgressBarRenderer.DrawHorizontalBar(e.Graphics, e.ClipRectangle);
+
+                if (Value > 0)
+                {
+                    // The filled width is Value/Maximum of the clip width, e.g. 30 of 100 over 200
+                    // pixels gives 60.
+                    Rectangle rect2 = new Rectangle(e.ClipRectangle.X, e.ClipRectangle.Y, (int)Math.Round(((float)Value / (float)Maximum) * e.ClipRectangle.Width), e.ClipRectangle.Height);
+                    rect2.Inflate(-1, -1);
+                    ProgressBarRenderer.DrawHorizontalChunks(e.Graphics, rect2);
+                }
+
+                // Text is measured with this font but drawn with the control's Font, so centring
+                // assumes the two are close in size.
+                Font tf = new Font(DefaultFont.FontFamily, DefaultFont.Size + 1f, FontStyle.Regular);
+                SizeF ttsize = e.Graphics.MeasureString(this.Text, tf);
+                e.Graphics.DrawString(this.Text, this.Font, new SolidBrush(Color.Black), new PointF(this.Width / 2f - ttsize.Width / 2, this.Height / 2f - ttsize.Height / 2 + 3));
+            }
+        }
+    }
+}
