@@ -4,7 +4,6 @@ using System.Text;
 using Ralnevan.Comm.Ports;
 using Ralnevan.Comm.Utilities;
 using Ralnevan.Log;
-using cssusbprint;
 
 namespace Ralnevan.Comm
 {
