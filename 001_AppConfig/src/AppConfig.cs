@@ -129,8 +129,10 @@ namespace AppConfig {
                 xmlDoc.XmlResolver = null;
                 // Read starts from the current values and only overwrites a field whose element is
                 // present, so a missing element keeps the in-memory value, e.g. the default port
-                // 9100.
-                xmlDoc.Load(path);
+                // 9100. The file is opened by path, not loaded as a URI, so a backslash in a
+                // folder name (as under Mono) stays part of the name.
+                using (FileStream stream = File.OpenRead(path))
+                    xmlDoc.Load(stream);
                 XmlNode xmlRoot = xmlDoc.DocumentElement;
 
                 // A root element with any other name is ignored and all current values are kept.

@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Ralnevan.Comm;
 using Ralnevan.Comm.Ports;
 using Ralnevan.Comm.Ports.Network;
+using Ralnevan.Comm.Utilities;
 using Ralnevan.Log;
 using AppConfig;
 using Ralnevan.Localization;
@@ -126,7 +127,7 @@ namespace AEPDownloader
                     // All file types are offered only for a saved port that uses the binary
                     // channel. Otherwise only packages can be picked, because the text-channel
                     // transfer sends nothing but .pkg files.
-                    if (_port != null && _port.TransferType == ClientInfo.CommandChannelType.Binary)
+                    if (_port != null && _port.TransferType == ClientInfo.CommandChannelType.AEP)
                     {
                         fileBrowseDialog.Filter = StringResources.FileType_All + "|*.*|" + StringResources.FileType_Package + "|*.pkg";
                         // FilterIndex is 1-based, so 2 preselects the package filter.
@@ -182,12 +183,10 @@ namespace AEPDownloader
                         {
                             // Search printer in all ports
                             List<SerialPort> serialPorts = SerialPort.GetPorts();
-                            // portAvailable is never set in this branch, so a newly detected port
-                            // on its own does not start a printer transfer. Only the simulator
-                            // path can follow.
                             if (serialPorts.Count > 0)
                             {
                                 _port = new PortItem(serialPorts[0]);
+                                portAvailable = true;
                             }
                             else
                             {
@@ -196,6 +195,7 @@ namespace AEPDownloader
                                 if (printerUsbPorts.Count > 0)
                                 {
                                     _port = new PortItem(printerUsbPorts[0]);
+                                    portAvailable = true;
                                 }
                             }
                         }
@@ -363,7 +363,7 @@ namespace AEPDownloader
 
             // Text-channel printers use the DC2 path, which sends only .pkg files. All other
             // channels use the script-based path.
-            if (_port.TransferType == ClientInfo.CommandChannelType.Text)
+            if (_port.TransferType == ClientInfo.CommandChannelType.DC2)
             {
                 ts = new ThreadStart(TransferFileNX);
             }
