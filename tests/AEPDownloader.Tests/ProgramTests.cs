@@ -155,5 +155,103 @@ namespace AEPDownloader.Tests
                 Assert.Contains("/lv [path]", output);
             }
         }
+    
+        [Fact]
+        public void CancellingTheFileDialogEndsTheProgram()
+        {
+            using (TempFolder home = new TempFolder())
+            {
+                Process program = Start(home, null, null);
+                try
+                {
+                    Desktop.Press("Open", "Escape");
+                    Assert.True(program.WaitForExit(20000));
+                }
+                finally
+                {
+                    End(program);
+                }
+            }
+        }
+
+        [Fact]
+        public void RetryFindsAPrinterAttachedAfterTheNoPrinterMessage()
+        {
+            using (TempFolder home = new TempFolder())
+            {
+                Package(home, "update.pkg", 100);
+                Process program = Start(home, null, null, home.File("update.pkg"));
+                try
+                {
+                    Desktop.Find("No printer found");
+                    Directory.CreateDirectory(home.File("usb"));
+                    File.WriteAllText(home.File("usb/devices.txt"),
+                        "\\\\?\\usb#vid_1234&pid_0122#0001#{28d78fad-5a12-11d1-ae5b-0000f803a8c2}|CL4NX|290|0001|true\n");
+                    Desktop.Click("Retry");
+
+                    Assert.True(Wait.For(() => File.Exists(home.File("usb/0001.bin")) && new FileInfo(home.File("usb/0001.bin")).Length == 119));
+                }
+                finally
+                {
+                    End(program);
+                }
+            }
+        }
+
+        [Fact]
+        public void WithTheSimulatorRunningThePrinterCanBeChosen()
+        {
+            using (Printer printer = new Printer())
+            using (TempFolder home = new TempFolder())
+            {
+                byte[] package = Package(home, "update.pkg", 1200);
+                File.Copy("/bin/sleep", home.File("psim"));
+                Process.Start("chmod", "+x " + home.File("psim")).WaitForExit();
+                Process psim = Process.Start(home.File("psim"), "60");
+                string installed = Path.Combine(printer.Folder.Path, "installed", "install.pkg");
+
+                Process program = Start(home, "127.0.0.1|AEP|TH2|" + printer.Stub.Port, string.Empty, home.File("update.pkg"));
+                try
+                {
+                    Desktop.Find("PSim");
+                    Assert.False(File.Exists(Path.Combine(printer.Folder.Path, "tmp", "lock")));
+                    Desktop.Click("Printer");
+
+                    Assert.True(Wait.For(() => File.Exists(installed) && new FileInfo(installed).Length == package.Length));
+                }
+                finally
+                {
+                    End(program);
+                    psim.Kill();
+                    psim.WaitForExit();
+                }
+            }
+        }
+
+        [Fact]
+        public void ClosingDuringATransferAndAnsweringYesStopsIt()
+        {
+            using (Printer printer = new Printer(s => s.LockDelay = 3000))
+            using (TempFolder home = new TempFolder())
+            {
+                Package(home, "update.pkg", 5000);
+
+                Process program = Start(home, "127.0.0.1|AEP|TH2|" + printer.Stub.Port, string.Empty, home.File("update.pkg"));
+                try
+                {
+                    Assert.True(Wait.For(() => File.Exists(Path.Combine(printer.Folder.Path, "tmp", "lock"))));
+                    Desktop.Close("AEP Downloader");
+                    Desktop.Click("Yes");
+
+                    Assert.True(program.WaitForExit(20000));
+                    Assert.Equal(0, new FileInfo(Path.Combine(printer.Folder.Path, "ffs", "install.pkg")).Length);
+                    Assert.False(Directory.Exists(Path.Combine(printer.Folder.Path, "installed")));
+                }
+                finally
+                {
+                    End(program);
+                }
+            }
+        }
     }
 }
