@@ -124,8 +124,8 @@ namespace AEPDownloader
                 {
                     OpenFileDialog fileBrowseDialog = new OpenFileDialog();
 
-                    // All file types are offered only for a saved port that uses the binary
-                    // channel. Otherwise only packages can be picked, because the text-channel
+                    // All file types are offered only for a saved port that uses the AEP
+                    // channel. Otherwise only packages can be picked, because the DC2
                     // transfer sends nothing but .pkg files.
                     if (_port != null && _port.TransferType == ClientInfo.CommandChannelType.AEP)
                     {
@@ -361,7 +361,7 @@ namespace AEPDownloader
         {
             ThreadStart ts;
 
-            // Text-channel printers use the DC2 path, which sends only .pkg files. All other
+            // DC2 printers use the DC2 path, which sends only .pkg files. All other
             // channels use the script-based path.
             if (_port.TransferType == ClientInfo.CommandChannelType.DC2)
             {

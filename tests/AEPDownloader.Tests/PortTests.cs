@@ -138,7 +138,9 @@ namespace AEPDownloader.Tests
             ClientScanner scanner = new ClientScanner();
             scanner.ScanCompleted += () => completed.Set();
 
-            System.Net.NetworkInformation.NetworkInterface nic = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()[0];
+            // On the loopback interface the scan has no address to probe from, so nothing is sent.
+            System.Net.NetworkInformation.NetworkInterface nic = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .First(n => n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback);
             scanner.BeginScan(nic, 300, ci => { });
 
             Assert.True(completed.WaitOne(5000));
