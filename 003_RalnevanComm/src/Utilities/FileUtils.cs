@@ -53,7 +53,7 @@ namespace Ralnevan.Comm.Utilities
 
             if ( !open.Success )
             {
-                if ( "-1".Equals( open.Reply ) )
+                if ( open.Reply != null && open.Reply.StartsWith( "-1" ) )
                 {
                     return false;
                 }
