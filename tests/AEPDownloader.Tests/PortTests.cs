@@ -101,8 +101,8 @@ namespace AEPDownloader.Tests
                     (int value, ref bool cancel) => progress.Add(value), "renamed.pkg"));
 
                 string kept = Path.Combine(printer.Folder.Path, "renamed.pkg");
-                Assert.True(Wait.For(() => File.Exists(kept) && new FileInfo(kept).Length == data.Length, 5000));
-                Assert.Equal(data, File.ReadAllBytes(kept));
+                // The printer holds the file open until its last part is written.
+                Assert.True(Wait.For(() => { try { return File.ReadAllBytes(kept).SequenceEqual(data); } catch (IOException) { return false; } }, 5000));
                 Assert.Equal(-70000, progress[0]);
                 Assert.Equal(70000, progress.Last());
             }
