@@ -91,7 +91,7 @@ namespace Ralnevan.Comm
                         throw new CommunicationException( "Could not set user.", transaction.Exception );
                     }
                 }
-                else if ( transaction.Exception != null )
+                else
                 {
                     throw new CommunicationException( transaction.Reply, transaction.Exception );
                 }
@@ -154,9 +154,9 @@ namespace Ralnevan.Comm
             catch ( Exception ex )
             {
                 Logger.WriteLine( "Exception: " + ex.Message );
-                // Exceptions are logged and not rethrown; whatever was collected so far is
-                // returned.
-                return script_params;
+                // A port error or a failed later part ends the call, so a partial output is never
+                // taken for the whole.
+                throw new CommunicationException( "Could not execute the script.", ex );
             }
 
             return script_params;

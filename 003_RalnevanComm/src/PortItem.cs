@@ -206,7 +206,8 @@ namespace Ralnevan.Comm
         {
             if (PortDisplayName.ToLower().Equals("psim"))
                 return PortDisplayName.Equals(other.PortDisplayName, StringComparison.InvariantCultureIgnoreCase);
-            if (Port == null) return false;
+            // An item without a port equals only itself.
+            if (Port == null) return ReferenceEquals(this, other);
             return Port.Equals(other.Port);
         }
 

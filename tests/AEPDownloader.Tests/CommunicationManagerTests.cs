@@ -36,6 +36,15 @@ namespace AEPDownloader.Tests
 
                 Assert.Equal(new string('x', 2400).Replace("xx", "ab") + "\n", result);
             }
+
+            // A first part in full, then no answer to the request for the next one.
+            byte[] part = Encoding.ASCII.GetBytes(new string('a', 997));
+            string crc = new CRC16Ccitt(CRC16Ccitt.InitialCrcValue.Zeros).ComputeChecksum(part).ToString("X4");
+            using (OneReplyServer server = new OneReplyServer(Encoding.ASCII.GetBytes("#!LE997" + crc).Concat(part).ToArray()))
+            using (CommunicationManager manager = new CommunicationManager(new TcpPort("127.0.0.1", server.PortNumber) { ResponseTimeout = 500 }))
+            {
+                Assert.Throws<CommunicationException>(() => manager.ExecuteScript("print(string.rep('a', 2000))"));
+            }
         }
 
         [Fact]

@@ -19,9 +19,9 @@ namespace AEPDownloader.Tests
         [Fact]
         public void CreatePortChoosesTheKindFromTheName()
         {
-            // "com3" would make a serial port, whose constructor Mono does not implement.
+            // "COM3" makes a serial port, whose constructor Mono does not implement.
             Assert.IsType<TcpPort>(Port.CreatePort("127.0.0.1", string.Empty));
-            Assert.Null(Port.CreatePort("COM3", string.Empty));
+            Assert.Throws<NotImplementedException>(() => Port.CreatePort("COM3", string.Empty));
             Assert.Null(Port.CreatePort("printer.local", string.Empty));
             Assert.Throws<ArgumentException>(() => Port.CreatePort(string.Empty, string.Empty));
         }
@@ -81,6 +81,10 @@ namespace AEPDownloader.Tests
                     File.WriteAllText(folder.File("my(label)#1.pkg"), "package");
                     Assert.True(DC2Transfer.SendFile(folder.File("my(label)#1.pkg"), item.Port, null));
                     Assert.Equal("\x12" + "DA,mylabel1.pkg,7,package", File.ReadAllText(folder.File("0001.bin")));
+
+                    // The printer goes away after the header: the send reports failure.
+                    Assert.False(DC2Transfer.SendFile("unplugged.pkg", new MemoryStream(new byte[10]), item.Port,
+                        (int value, ref bool cancel) => { if (value < 0) Directory.Delete(folder.Path, true); }));
                 }
                 finally
                 {
@@ -114,11 +118,12 @@ namespace AEPDownloader.Tests
         [Fact]
         public void ScanListsEachKnownPrinterOnceWithItsChannel()
         {
+            ClientInfoCollection found;
             using (Printer aep = new Printer())
             using (Printer dc2 = new Printer(s => s.DeviceId = "CL4NX"))
             using (Printer unknown = new Printer(s => s.DeviceId = "XYZ 1000"))
             {
-                ClientInfoCollection found = TcpPort.GetPortNames(System.Net.IPAddress.Loopback);
+                found = TcpPort.GetPortNames(System.Net.IPAddress.Loopback);
 
                 Assert.Equal(2, found.Count);
                 ClientInfo th2 = found.Single(c => c.TransferType == ClientInfo.CommandChannelType.AEP);
@@ -129,6 +134,17 @@ namespace AEPDownloader.Tests
                 Assert.Equal("127.0.0.1", th2.Gateway.ToString());
                 Assert.StartsWith("CL4NX", found.Single(c => c.TransferType == ClientInfo.CommandChannelType.DC2).Description);
             }
+
+            // A reply that comes after the scan has ended is not taken: its listener is closed.
+            byte[] late = new byte[59];
+            late[1] = 0x0A;
+            Encoding.ASCII.GetBytes("TH2 Series").CopyTo(late, 23);
+            using (System.Net.Sockets.UdpClient printer = new System.Net.Sockets.UdpClient())
+            {
+                printer.Send(late, late.Length, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 19541));
+            }
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(2, found.Count);
         }
 
         [Fact]

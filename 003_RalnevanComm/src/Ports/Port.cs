@@ -80,10 +80,10 @@ namespace Ralnevan.Comm.Ports
                 throw new ArgumentException("Invalid port name.", "portName", null);
             }
 
-            // The match is anchored and case-sensitive. "com3" selects a serial port, while "COM3"
-            // or "com3x" falls through to the later checks.
+            // The match is anchored and ignores case. "com3" or "COM3" selects a serial port, while
+            // "com3x" falls through to the later checks.
             string serial_pattern = "^com\\d+$";
-            Match m = Regex.Match( portName, serial_pattern );
+            Match m = Regex.Match( portName, serial_pattern, RegexOptions.IgnoreCase );
             if ( m.Success )
             {
                 return new SerialPort( portName );

@@ -141,7 +141,7 @@ namespace Ralnevan.Comm.Ports
             if (e.EventType == SerialData.Chars)
             {
                 byte[] bytes = new byte[_portObject.BytesToRead];
-                _portObject.Read(bytes, 0, _portObject.BytesToRead);
+                _portObject.Read(bytes, 0, bytes.Length);
                 this.OnDataReceived(bytes);
             }
         }
@@ -175,7 +175,8 @@ namespace Ralnevan.Comm.Ports
             string deviceName = null;
 
             hDevInfo = Win32DeviceMgmt.SetupDiGetClassDevsEx(classGuid, deviceName, reserved, flags, IntPtr.Zero, pszMachineName, IntPtr.Zero);
-            if (hDevInfo == IntPtr.Zero)
+            // A failed query returns INVALID_HANDLE_VALUE (-1).
+            if (hDevInfo == IntPtr.Zero || hDevInfo == new IntPtr(-1))
                 return ports;
 
             int MemberIndex = 0;

@@ -191,8 +191,8 @@ namespace Ralnevan.Comm.Ports
 
         /// <summary>
         /// Open can be called again on an already open port; the existing SUSBPrint object is
-        /// reused and its Open is called with the path again. If the open fails, _usbPort stays
-        /// set, so IsOpen still reports true.
+        /// reused and its Open is called with the path again. If the open fails, _usbPort is
+        /// cleared, so IsOpen reports false.
         /// </summary>
         public override void Open()
         {
@@ -203,13 +203,16 @@ namespace Ralnevan.Comm.Ports
             {
                 bool success = _usbPort.Open(Path);
                 if (success == false)
+                {
+                    _usbPort = null;
                     throw new PortUnavailableException();
+                }
             }
         }
 
         /// <summary>
-        /// An empty array writes nothing. Errors other than Win32Exception are logged and not
-        /// rethrown, so the caller cannot tell that the write failed.
+        /// An empty array writes nothing. Every error is logged and rethrown, so the caller can
+        /// tell that the write failed.
         /// </summary>
         public override void Write(byte[] data)
         {
@@ -226,12 +229,16 @@ namespace Ralnevan.Comm.Ports
                     int cb = sizeOfUbyte * data.Length;
                     IntPtr pnt = System.Runtime.InteropServices.Marshal.AllocHGlobal(cb);
 
-                    System.Runtime.InteropServices.Marshal.Copy(data, 0, pnt, data.Length);
-                    _usbPort.Write(pnt, data.Length);
-
-                    // This line is skipped when Write throws, so the block is freed only when the
-                    // write succeeds.
-                    System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                    try
+                    {
+                        System.Runtime.InteropServices.Marshal.Copy(data, 0, pnt, data.Length);
+                        _usbPort.Write(pnt, data.Length);
+                    }
+                    finally
+                    {
+                        // The block is freed whether or not the write succeeds.
+                        System.Runtime.InteropServices.Marshal.FreeHGlobal(pnt);
+                    }
                 }
             }
             catch (Win32Exception ex)
@@ -247,6 +254,8 @@ namespace Ralnevan.Comm.Ports
                 Ralnevan.Log.Logger.WriteLineInfo(String.Format("TELRIVIAPrinterPort.Write: An error occurred while writing to port '{0}' ({1}).", Name, Path));
                 Ralnevan.Log.Logger.WriteLineInfo(ex.Message);
                 Ralnevan.Log.Logger.WriteLineVerbose(ex.StackTrace);
+
+                throw;
             }
         }
     }

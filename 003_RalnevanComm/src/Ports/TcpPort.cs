@@ -107,14 +107,17 @@ namespace Ralnevan.Comm.Ports
         }
 
         /// <summary>
-        /// Disconnect(false) means the socket cannot be reused, so Open always creates a new
-        /// socket. _socket is not set to null here.
+        /// Disconnect(false) means the socket cannot be reused, so the socket is closed and Open
+        /// always creates a new one. A socket that never connected is closed the same way.
         /// </summary>
         public override void Close()
         {
             if (_socket != null)
             {
-                _socket.Disconnect(false);
+                if (_socket.Connected)
+                    _socket.Disconnect(false);
+                _socket.Close();
+                _socket = null;
             }
         }
 
@@ -154,12 +157,14 @@ namespace Ralnevan.Comm.Ports
                 Ralnevan.Log.Logger.WriteLineInfo(String.Format("Failed to open port '{0}:{1}'. Message: {2}\r\nSocketErrorCode: {3}",
                     _ipAddress, _portNumber, ex.Message, ex.SocketErrorCode));
                 Ralnevan.Log.Logger.WriteLineVerbose(ex.StackTrace);
+                Close();
                 throw new PortUnavailableException(ex.Message, ex);
             }
             catch (Exception ex)
             {
                 Ralnevan.Log.Logger.WriteLineInfo(String.Format("Failed to open port '{0}:{1}'. {2}", _ipAddress, _portNumber, ex.Message));
                 Ralnevan.Log.Logger.WriteLineVerbose(ex.StackTrace);
+                Close();
                 throw ex;
             }
         }
@@ -247,10 +252,26 @@ namespace Ralnevan.Comm.Ports
             }
         }
 
+        /// <summary>
+        /// A failed send is logged here, since an exception on this thread would end the process;
+        /// the reply then never comes and the caller's wait for it times out. A port closed by then
+        /// was closed after Write had seen the send finish or time out.
+        /// </summary>
         private void SendCallback(IAsyncResult ar)
         {
             AsyncState state = (AsyncState)ar.AsyncState;
-            state.Socket.EndSend(ar);
+            try
+            {
+                state.Socket.EndSend(ar);
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+            catch (Exception ex)
+            {
+                Ralnevan.Log.Logger.WriteLineInfo(String.Format("Failed to send to port '{0}:{1}'. {2}", _ipAddress, _portNumber, ex.Message));
+                Ralnevan.Log.Logger.WriteLineVerbose(ex.StackTrace);
+            }
         }
 
         /// <summary>

@@ -68,6 +68,10 @@ namespace Ralnevan.Comm.Ports.Network
             public int Interface6Index;
             public bool IPv6;
             public ClientFoundCallback Callback;
+            /// <summary>
+            /// Set once the listener receives, or has failed, so that the probe is sent only then.
+            /// </summary>
+            public ManualResetEvent Listening = new ManualResetEvent(false);
         }
 
         /// <summary>
@@ -136,8 +140,8 @@ namespace Ralnevan.Comm.Ports.Network
         }
         /// <summary>
         /// Opens a UDP socket bound to GROUP_PORT on the wildcard address and starts the
-        /// asynchronous receive loop. The method returns right after the first BeginReceiveFrom,
-        /// and the loop runs on I/O completion threads.
+        /// asynchronous receive loop, which runs on I/O completion threads. The thread then waits
+        /// until DoScan aborts it at the end of the scan, and the abort closes the socket.
         /// </summary>
         private void ListenerThread(object oListenerData)
         {
@@ -200,25 +204,35 @@ namespace Ralnevan.Comm.Ports.Network
                 state.callbackMethod = callback;
 
                 // This receive is posted at the end of the try block. Any exception other than a
-                // thread abort is swallowed, which leaves no listener running for that address
-                // family.
+                // thread abort is logged and closes the socket, which leaves no listener running
+                // for that address family.
                 listener.BeginReceiveFrom(state.buffer, 0, state.messageSize, SocketFlags.None, ref state.remoteEP, new AsyncCallback(ReceiveCallback), state);
+                data.Listening.Set();
+                Thread.Sleep(Timeout.Infinite);
             }
 
             catch (ThreadAbortException)
             {
+                // The abort can come before the socket is made, when a scan ends early.
                 state.isClosed = true;
-                listener.Close();
+                if (listener != null)
+                    listener.Close();
 
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                Ralnevan.Log.Logger.WriteLine("Ralnevan.Comm.Ports.Network.ClientScanner - Could not listen for replies. " + ex.Message);
+                if (listener != null)
+                    listener.Close();
+                data.Listening.Set();
+            }
         }
 
         /// <summary>
-        /// Runs one scan. It starts the listener for each family before sending that family's
-        /// probe, so replies are not missed. It then waits up to Timeout, aborts both listeners and
-        /// raises ScanCompleted. Errors while setting up are rethrown as ApplicationException, and
-        /// in that case ScanCompleted is not raised.
+        /// Runs one scan. It starts the listener for each family and waits until it listens before
+        /// sending that family's probe, so replies are not missed. It then waits up to Timeout, aborts both listeners and
+        /// raises ScanCompleted. Errors while setting up abort both listeners and are rethrown as
+        /// ApplicationException, and in that case ScanCompleted is not raised.
         /// </summary>
         private void DoScan(object scaninfo)
         {
@@ -226,6 +240,9 @@ namespace Ralnevan.Comm.Ports.Network
             List<IPAddress> ipv6Addresses = new List<IPAddress>();
             Thread threadListen4 = new Thread(ListenerThread);
             Thread threadListen6 = new Thread(ListenerThread);
+            // The listeners wait until they are aborted, so they must not keep the process alive.
+            threadListen4.IsBackground = true;
+            threadListen6.IsBackground = true;
             ScanInfo info;
             try
             {
@@ -234,6 +251,7 @@ namespace Ralnevan.Comm.Ports.Network
                 // Each scan begins with a new result collection, so results from an earlier scan
                 // are not merged in.
                 foundPrinters = new ClientInfoCollection();
+                receiveDone.Reset();
 
                 ListenerData listenData = new ListenerData();
                 listenData.Callback = info.Callback;
@@ -273,6 +291,7 @@ namespace Ralnevan.Comm.Ports.Network
                     if (listenData.IPv6 && listenData.IPv6Address != null)
                     {
                         threadListen6.Start(listenData);
+                        listenData.Listening.WaitOne(info.Timeout, false);
                         Socket ipv6Sender = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
                         ipv6Sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                         try
@@ -303,10 +322,12 @@ namespace Ralnevan.Comm.Ports.Network
                     // now ipv4 scan
                     if (listenData.IPv4Address != null)
                     {
-                        // This clears the flag on the shared ListenerData. The IPv6 thread may not
-                        // have read it yet, and if so it would open an IPv4 listener instead.
+                        // The IPv4 thread gets a ListenerData of its own, since the IPv6 thread
+                        // may not have read the flag of the first one yet.
+                        listenData = new ListenerData() { IPv4Address = listenData.IPv4Address, Callback = listenData.Callback };
                         listenData.IPv6 = false;
                         threadListen4.Start(listenData);
+                        listenData.Listening.WaitOne(info.Timeout, false);
                         Socket ipv4Sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                         ipv4Sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                         try
@@ -332,6 +353,8 @@ namespace Ralnevan.Comm.Ports.Network
             }
             catch (Exception ex)
             {
+                threadListen4.Abort();
+                threadListen6.Abort();
                 throw new ApplicationException(ex.Message + "\r\n" + ex.StackTrace);
             }
 
@@ -379,7 +402,19 @@ namespace Ralnevan.Comm.Ports.Network
             data.Timeout = timeout;
             data.Callback = callback;
 
-            ParameterizedThreadStart pts = new ParameterizedThreadStart(DoScan);
+            // A failed scan is logged here, since an exception on this thread would end the
+            // process.
+            ParameterizedThreadStart pts = o =>
+            {
+                try
+                {
+                    DoScan(o);
+                }
+                catch (ApplicationException ex)
+                {
+                    Ralnevan.Log.Logger.WriteLine("Ralnevan.Comm.Ports.Network.ClientScanner - The scan failed. " + ex.Message);
+                }
+            };
             Thread scanThread = new Thread(pts);
             scanThread.IsBackground = true;
             scanThread.CurrentUICulture = System.Threading.Thread.CurrentThread.CurrentUICulture;
