@@ -45,6 +45,14 @@ namespace Ralnevan.Log
                 return;
             }
 
+            // A listener for an earlier path is closed and removed first, so only the new file
+            // gets the trace lines.
+            if (_debugListener != null)
+            {
+                _debugListener.Close();
+                Trace.Listeners.Remove(_debugListener);
+            }
+
             // The file is deleted so every new path starts an empty log; a failed delete is
             // ignored and the listener is still created.
             try

@@ -81,5 +81,20 @@ namespace AEPDownloader.Tests
                 Assert.DoesNotContain("after", log);
             }
         }
+
+        [Fact]
+        public void ANewPathTakesTheLogFromTheOldOne()
+        {
+            using (TempFolder folder = new TempFolder())
+            {
+                Logger.SetLogfilePath(folder.File("first.log"));
+                Logger.SetLogfilePath(folder.File("second.log"));
+                Logger.WriteLine("moved");
+                Logger.SetLogfilePath(string.Empty);
+
+                Assert.False(File.Exists(folder.File("first.log")) && File.ReadAllText(folder.File("first.log")).Contains("moved"));
+                Assert.Contains("moved", File.ReadAllText(folder.File("second.log")));
+            }
+        }
     }
 }
