@@ -110,9 +110,8 @@ namespace AppConfig {
                 // file, and Read then keeps the defaults.
                 xmlDoc.Save(path);
             } catch (Exception) {
-                // Save failures are swallowed; the caller gets no signal that the settings were
-                // not written.
-                return;
+                // Save failures reach the caller, who can tell that the settings were not written.
+                throw;
             }
         }
 
