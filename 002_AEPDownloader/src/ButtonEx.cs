@@ -28,19 +28,23 @@ namespace AEPDownloader
             ButtonRenderer.DrawParentBackground(pevent.Graphics, ClientRectangle, this);
             // The face is drawn with an empty caption so that both text lines can be placed by
             // hand below.
-            ButtonRenderer.DrawButton(pevent.Graphics, pevent.ClipRectangle, "", Font, false, _state);
+            // The face fills the whole button, even when only a part of it is repainted.
+            ButtonRenderer.DrawButton(pevent.Graphics, ClientRectangle, "", Font, false, _state);
             // The second line uses the button's font family at one point smaller and never bold or
             // italic.
-            Font subtextFont = new Font(Font.FontFamily, Font.Size - 1f, FontStyle.Regular);
-            SizeF mainSize = pevent.Graphics.MeasureString(Text, Font);
-            SizeF subSize = pevent.Graphics.MeasureString(Subtext, subtextFont);
-            // Both lines are centred as a pair: the caption is raised by half the subtext height,
-            // the subtext lowered by half the caption height, plus 4 pixels of gap.
-            PointF center = new System.Drawing.PointF(Width / 2f, Height / 2f);
-            pevent.Graphics.DrawString(Text, Font, new SolidBrush(ForeColor), new PointF(center.X - mainSize.Width / 2, center.Y - mainSize.Height / 2 - subSize.Height / 2), StringFormat.GenericTypographic);
-            if (!string.IsNullOrEmpty(Subtext))
+            using (Font subtextFont = new Font(Font.FontFamily, Font.Size - 1f, FontStyle.Regular))
+            using (SolidBrush foreBrush = new SolidBrush(ForeColor))
             {
-                pevent.Graphics.DrawString(Subtext, subtextFont, new SolidBrush(ForeColor), new PointF(center.X - subSize.Width / 2, center.Y + mainSize.Height / 2 - subSize.Height / 2 + 4), StringFormat.GenericDefault);
+                SizeF mainSize = pevent.Graphics.MeasureString(Text, Font);
+                SizeF subSize = pevent.Graphics.MeasureString(Subtext, subtextFont);
+                // Both lines are centred as a pair: the caption is raised by half the subtext
+                // height, the subtext lowered by half the caption height, plus 4 pixels of gap.
+                PointF center = new System.Drawing.PointF(Width / 2f, Height / 2f);
+                pevent.Graphics.DrawString(Text, Font, foreBrush, new PointF(center.X - mainSize.Width / 2, center.Y - mainSize.Height / 2 - subSize.Height / 2), StringFormat.GenericTypographic);
+                if (!string.IsNullOrEmpty(Subtext))
+                {
+                    pevent.Graphics.DrawString(Subtext, subtextFont, foreBrush, new PointF(center.X - subSize.Width / 2, center.Y + mainSize.Height / 2 - subSize.Height / 2 + 4), StringFormat.GenericDefault);
+                }
             }
         }
 

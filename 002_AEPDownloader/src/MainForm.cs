@@ -451,8 +451,10 @@ namespace AEPDownloader
                         // Check if it's been 10 seconds
                         if (stopwatch.ElapsedMilliseconds > 10000)
                         {
-                            // Caught by the TimeoutException handler below, which reports failure
-                            // without the detailed error message.
+                            // The lock request is taken back first. The exception is caught by the
+                            // TimeoutException handler below, which reports failure without the
+                            // detailed error message.
+                            FileUtils.Unlock(_port.Port);
                             throw new TimeoutException(StringResources.Printer_ApplicationBusy);
                         }
                     }
@@ -478,9 +480,16 @@ namespace AEPDownloader
                             // left locked.
                             FileUtils.Unlock(_port.Port);
                             // Success is reported before the reboot command, since the reboot may
-                            // end the connection before the script call returns.
+                            // end the connection before the script call returns; such a failure
+                            // is not reported again.
                             TransferComplete(true);
-                            commManager.ExecuteScriptNoResult("system.sound(500,0)\nsystem.reboot(1)");
+                            try
+                            {
+                                commManager.ExecuteScriptNoResult("system.sound(500,0)\nsystem.reboot(1)");
+                            }
+                            catch (Exception)
+                            {
+                            }
                             return;
                         }
                         else

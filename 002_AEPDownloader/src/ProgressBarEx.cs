@@ -42,22 +42,26 @@ namespace AEPDownloader
 
             if (Application.RenderWithVisualStyles)
             {
-                ProgressBarRenderer.DrawHorizontalBar(e.Graphics, e.ClipRectangle);
+                // The whole control is drawn, even when only a part of it is repainted; the
+                // Graphics clips the drawing to that part.
+                ProgressBarRenderer.DrawHorizontalBar(e.Graphics, ClientRectangle);
 
                 if (Value > 0)
                 {
-                    // The filled width is Value/Maximum of the clip width, e.g. 30 of 100 over 200
-                    // pixels gives 60.
-                    Rectangle rect2 = new Rectangle(e.ClipRectangle.X, e.ClipRectangle.Y, (int)Math.Round(((float)Value / (float)Maximum) * e.ClipRectangle.Width), e.ClipRectangle.Height);
+                    // The filled width is Value/Maximum of the control's width, e.g. 30 of 100
+                    // over 200 pixels gives 60.
+                    Rectangle rect2 = new Rectangle(ClientRectangle.X, ClientRectangle.Y, (int)Math.Round(((float)Value / (float)Maximum) * ClientRectangle.Width), ClientRectangle.Height);
                     rect2.Inflate(-1, -1);
                     ProgressBarRenderer.DrawHorizontalChunks(e.Graphics, rect2);
                 }
 
                 // Text is measured with this font but drawn with the control's Font, so centring
                 // assumes the two are close in size.
-                Font tf = new Font(DefaultFont.FontFamily, DefaultFont.Size + 1f, FontStyle.Regular);
-                SizeF ttsize = e.Graphics.MeasureString(this.Text, tf);
-                e.Graphics.DrawString(this.Text, this.Font, new SolidBrush(Color.Black), new PointF(this.Width / 2f - ttsize.Width / 2, this.Height / 2f - ttsize.Height / 2 + 3));
+                using (Font tf = new Font(DefaultFont.FontFamily, DefaultFont.Size + 1f, FontStyle.Regular))
+                {
+                    SizeF ttsize = e.Graphics.MeasureString(this.Text, tf);
+                    e.Graphics.DrawString(this.Text, this.Font, Brushes.Black, new PointF(this.Width / 2f - ttsize.Width / 2, this.Height / 2f - ttsize.Height / 2 + 3));
+                }
             }
         }
     }

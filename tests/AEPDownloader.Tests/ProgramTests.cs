@@ -118,6 +118,27 @@ namespace AEPDownloader.Tests
         }
 
         [Fact]
+        public void ALockThePrinterDoesNotTakeInTimeIsTakenBack()
+        {
+            using (Printer printer = new Printer(s => s.LockDelay = 15000))
+            using (TempFolder home = new TempFolder())
+            {
+                Package(home, "update.pkg", 100);
+
+                Process program = Start(home, "127.0.0.1|AEP|TH2|" + printer.Stub.Port, string.Empty, home.File("update.pkg"));
+                try
+                {
+                    Assert.True(Wait.For(() => File.Exists(Path.Combine(printer.Folder.Path, "tmp", "unlock")), 20000));
+                    Assert.False(File.Exists(Path.Combine(printer.Folder.Path, "ffs", "install.pkg")));
+                }
+                finally
+                {
+                    End(program);
+                }
+            }
+        }
+
+        [Fact]
         public void WithNoSavedPortAPackageReachesTheUsbPrinterByDc2()
         {
             using (TempFolder home = new TempFolder())
