@@ -26,9 +26,8 @@ namespace AEPDownloader
             base.OnPaint(pevent);
 
             ButtonRenderer.DrawParentBackground(pevent.Graphics, ClientRectangle, this);
-            // The face is drawn with an empty caption so that both text lines can be placed by
-            // hand below.
-            // The face fills the whole button, even when only a part of it is repainted.
+            // The face fills the whole button, even when only a part of it is repainted, and is
+            // drawn with an empty caption so that both text lines can be placed by hand below.
             ButtonRenderer.DrawButton(pevent.Graphics, ClientRectangle, "", Font, false, _state);
             // The second line uses the button's font family at one point smaller and never bold or
             // italic.

@@ -230,8 +230,8 @@ namespace Ralnevan.Comm.Ports.Network
 
         /// <summary>
         /// Runs one scan. It starts the listener for each family and waits until it listens before
-        /// sending that family's probe, so replies are not missed. It then waits up to Timeout, aborts both listeners and
-        /// raises ScanCompleted. Errors while setting up abort both listeners and are rethrown as
+        /// sending that family's probe, so replies are not missed. It then waits up to Timeout,
+        /// aborts both listeners and raises ScanCompleted. Errors while setting up abort both listeners and are rethrown as
         /// ApplicationException, and in that case ScanCompleted is not raised.
         /// </summary>
         private void DoScan(object scaninfo)
@@ -322,10 +322,9 @@ namespace Ralnevan.Comm.Ports.Network
                     // now ipv4 scan
                     if (listenData.IPv4Address != null)
                     {
-                        // The IPv4 thread gets a ListenerData of its own, since the IPv6 thread
-                        // may not have read the flag of the first one yet.
+                        // The IPv4 thread gets a ListenerData of its own, with IPv6 unset, since
+                        // the IPv6 thread may not have read the flag of the first one yet.
                         listenData = new ListenerData() { IPv4Address = listenData.IPv4Address, Callback = listenData.Callback };
-                        listenData.IPv6 = false;
                         threadListen4.Start(listenData);
                         listenData.Listening.WaitOne(info.Timeout, false);
                         Socket ipv4Sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
