@@ -16,7 +16,7 @@ namespace AEPDownloader.Tests
         {
             DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
             while (!File.Exists(Path.Combine(dir.FullName, "AEPDownloader.sln"))) dir = dir.Parent;
-            return Path.Combine(dir.FullName, "002_AEPDownloader", "bin", "Debug", "net48", "AEPDownloader.exe");
+            return Path.Combine(dir.FullName, "AEPDownloader", "bin", "Debug", "net48", "AEPDownloader.exe");
         }
 
         private static Process Start(TempFolder dataHome, string savedPort, string language, params string[] args)
