@@ -124,12 +124,12 @@ namespace Ralnevan.Comm
                     if ( transaction.Reply == null )
                         return string.Empty;
 
-                    // A payload of exactly 997 bytes means more output follows. For example, a
-                    // 2100-byte result arrives as 997, 997 and 106 bytes.
+                    // A payload of exactly MaxFileWriteLength bytes means more output follows. For
+                    // example, a 2100-byte result arrives as 997, 997 and 106 bytes.
                     int intPayloadSize = transaction.ReplyData.Length;
                     script_params = transaction.Reply;
 
-                    while ( intPayloadSize == 997 )
+                    while ( intPayloadSize == Message.MaxFileWriteLength )
                     {
                         // An empty script asks the device for the next part of the pending output.
                         transaction = new Transaction( Message.LuaExecute( String.Empty ) );

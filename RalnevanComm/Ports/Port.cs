@@ -62,7 +62,7 @@ namespace Ralnevan.Comm.Ports
         public static IPort CreatePort( string portName, string portDescription )
         {
             // Network ports default to TCP port 9100.
-            return CreatePort( portName, 9100, portDescription );
+            return CreatePort( portName, TcpPort.DefaultPort, portDescription );
         }
 
         /// <summary>

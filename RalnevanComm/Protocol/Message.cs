@@ -311,7 +311,7 @@ namespace Ralnevan.Comm.Protocol
             List<byte> msg = new List<byte>();
             int CommandDataSize = 0;
 
-            if ( Command != Command.None && Command != 0 )
+            if ( Command != Command.None && Command != Command.RequestVersion )
             {
                 CommandDataSize = CommandData.Length;
             }
