@@ -832,7 +832,7 @@ namespace AEPDownloader
                     float v = _maxProgress;
                     // The value is divided by the maximum, a float, to avoid integer division.
                     // Example: 37 of 200 gives 0.185, shown as "19%".
-                    double p = Math.Round((double)(value / v), 3);
+                    double p = Math.Round(value / v, 3);
                     progressBar1.Text = Math.Round(p * 100, 0).ToString() + "%";
                 }
             }

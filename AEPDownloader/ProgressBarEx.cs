@@ -50,17 +50,17 @@ namespace AEPDownloader
                 {
                     // The filled width is Value/Maximum of the control's width, e.g. 30 of 100
                     // over 200 pixels gives 60.
-                    Rectangle rect2 = new Rectangle(ClientRectangle.X, ClientRectangle.Y, (int)Math.Round(((float)Value / (float)Maximum) * ClientRectangle.Width), ClientRectangle.Height);
-                    rect2.Inflate(-1, -1);
-                    ProgressBarRenderer.DrawHorizontalChunks(e.Graphics, rect2);
+                    Rectangle fillRect = new Rectangle(ClientRectangle.X, ClientRectangle.Y, (int)Math.Round(((float)Value / Maximum) * ClientRectangle.Width), ClientRectangle.Height);
+                    fillRect.Inflate(-1, -1);
+                    ProgressBarRenderer.DrawHorizontalChunks(e.Graphics, fillRect);
                 }
 
                 // Text is measured with this font but drawn with the control's Font, so centring
                 // assumes the two are close in size.
-                using (Font tf = new Font(DefaultFont.FontFamily, DefaultFont.Size + 1f, FontStyle.Regular))
+                using (Font textFont = new Font(DefaultFont.FontFamily, DefaultFont.Size + 1f, FontStyle.Regular))
                 {
-                    SizeF ttsize = e.Graphics.MeasureString(this.Text, tf);
-                    e.Graphics.DrawString(this.Text, this.Font, Brushes.Black, new PointF(this.Width / 2f - ttsize.Width / 2, this.Height / 2f - ttsize.Height / 2 + 3));
+                    SizeF textSize = e.Graphics.MeasureString(this.Text, textFont);
+                    e.Graphics.DrawString(this.Text, this.Font, Brushes.Black, new PointF(this.Width / 2f - textSize.Width / 2, this.Height / 2f - textSize.Height / 2 + 3));
                 }
             }
         }

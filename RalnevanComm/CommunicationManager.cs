@@ -112,7 +112,7 @@ namespace Ralnevan.Comm
         /// <exception cref="CommunicationException"/>
         public string ExecuteScript( string luaScript )
         {
-            string script_params = string.Empty;
+            string result = string.Empty;
 
             try
             {
@@ -127,7 +127,7 @@ namespace Ralnevan.Comm
                     // A payload of exactly MaxFileWriteLength bytes means more output follows. For
                     // example, a 2100-byte result arrives as 997, 997 and 106 bytes.
                     int intPayloadSize = transaction.ReplyData.Length;
-                    script_params = transaction.Reply;
+                    result = transaction.Reply;
 
                     while ( intPayloadSize == Message.MaxFileWriteLength )
                     {
@@ -139,7 +139,7 @@ namespace Ralnevan.Comm
                             throw new CommunicationException( "Failed to receive the response." );
                         }
                         intPayloadSize = transaction.ReplyData.Length;
-                        script_params += transaction.Reply;
+                        result += transaction.Reply;
 
                     }
                 }
@@ -147,8 +147,8 @@ namespace Ralnevan.Comm
                 {
                     // On failure the caller gets text, not an exception: the reply followed by the
                     // exception message, or "ERROR".
-                    script_params = transaction.Reply;
-                    script_params += ((transaction.Exception != null) ? "\r\n\r\n" + transaction.Exception.Message : "ERROR");
+                    result = transaction.Reply;
+                    result += ((transaction.Exception != null) ? "\r\n\r\n" + transaction.Exception.Message : "ERROR");
                 }
             }
             catch ( Exception ex )
@@ -159,7 +159,7 @@ namespace Ralnevan.Comm
                 throw new CommunicationException( "Could not execute the script.", ex );
             }
 
-            return script_params;
+            return result;
         }
 
         /// <summary>
@@ -296,12 +296,11 @@ namespace Ralnevan.Comm
             // The salt must hold at least 6 characters, or Substring throws. Round one hashes
             // salt[0..2] plus the password.
             string data = String.Format( "{0}{1}", salt.Substring( 0, 2 ), password );
-            string response = string.Empty;
 
             RIPEMD160 ripemd160 = RIPEMD160.Create();
             byte[] hashedBytes = ripemd160.ComputeHash( Encoding.UTF8.GetBytes( data ) );
 
-            response = String.Format( "{0}{1}", salt[0], salt[1] );
+            string response = String.Format( "{0}{1}", salt[0], salt[1] );
 
             string base64digest = System.Convert.ToBase64String( hashedBytes, 0, hashedBytes.Length );
 

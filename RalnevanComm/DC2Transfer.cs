@@ -154,14 +154,11 @@ namespace Ralnevan.Comm
 
             #endregion
 
-            bool retval = false;
-
             // The stream is disposed once the send returns or throws.
             using ( FileStream stream = File.OpenRead( path ) )
             {
-                retval = SendFile( filename, stream, port, progressCallback, rename );
+                return SendFile( filename, stream, port, progressCallback, rename );
             }
-            return retval;
         }
 
     }

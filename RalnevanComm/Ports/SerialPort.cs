@@ -155,10 +155,6 @@ namespace Ralnevan.Comm.Ports
         {
             List<string> ports = new List<string>();
 
-            IntPtr hrwndParent = IntPtr.Zero;
-            string pszMachineName = null;
-            IntPtr reserved = IntPtr.Zero;
-
             //Yttre loop. Hämta devices med Guid.Empty
             int flags;
             if (presentOnly)
@@ -170,11 +166,7 @@ namespace Ralnevan.Comm.Ports
                 flags = Win32DeviceMgmt.DIGCF_ALLCLASSES;
             }
 
-            IntPtr classGuid = IntPtr.Zero;
-            IntPtr hDevInfo = IntPtr.Zero;
-            string deviceName = null;
-
-            hDevInfo = Win32DeviceMgmt.SetupDiGetClassDevsEx(classGuid, deviceName, reserved, flags, IntPtr.Zero, pszMachineName, IntPtr.Zero);
+            IntPtr hDevInfo = Win32DeviceMgmt.SetupDiGetClassDevsEx(IntPtr.Zero, null, IntPtr.Zero, flags, IntPtr.Zero, null, IntPtr.Zero);
             // A failed query returns INVALID_HANDLE_VALUE (-1).
             if (hDevInfo == IntPtr.Zero || hDevInfo == new IntPtr(-1))
                 return ports;
@@ -237,7 +229,7 @@ namespace Ralnevan.Comm.Ports
                     byte[] propertyRegDataBuffer = new byte[1024];
                     uint propertyRegDataBufferSize;
                     Regex r = new Regex(".*\\((COM\\d+)\\).*$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-                    if (Win32DeviceMgmt.SetupDiGetDeviceRegistryProperty(hDevInfo, ref devInfo, (uint)Win32DeviceMgmt.SPDRP_FRIENDLYNAME,
+                    if (Win32DeviceMgmt.SetupDiGetDeviceRegistryProperty(hDevInfo, ref devInfo, Win32DeviceMgmt.SPDRP_FRIENDLYNAME,
                                         out ulPropertyRegDataType, propertyRegDataBuffer, (uint)propertyRegDataBuffer.Length, out propertyRegDataBufferSize))
                     {
                         // The property is UTF-16 with a trailing null, so the last 2 bytes are

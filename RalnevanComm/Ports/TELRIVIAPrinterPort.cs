@@ -158,9 +158,7 @@ namespace Ralnevan.Comm.Ports
             List<TelriviaPrinter> printers = SUSBPrint.Enumerate();
             foreach (TelriviaPrinter printer in printers)
             {
-                string tmpPath = printer.Path;
-
-                if (tmpPath.Equals(path, StringComparison.InvariantCultureIgnoreCase))
+                if (printer.Path.Equals(path, StringComparison.InvariantCultureIgnoreCase))
                 {
                     Name = printer.Name;
                     Path = printer.Path;

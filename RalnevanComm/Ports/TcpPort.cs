@@ -135,8 +135,6 @@ namespace Ralnevan.Comm.Ports
                 _socket.ReceiveTimeout = ResponseTimeout;
                 _socket.SendTimeout = ResponseTimeout;
 
-                AsyncState state = new AsyncState(_socket);
-
                 IAsyncResult result = _socket.BeginConnect(new IPEndPoint(_ipAddress, _portNumber), null, null);
                 // The connect waits at most ResponseTimeout. If it has not finished by then, a
                 // TimeoutException is thrown before EndConnect is called.
@@ -145,7 +143,7 @@ namespace Ralnevan.Comm.Ports
                 if (!result.IsCompleted || !success)
                     throw new System.TimeoutException("Could not connect, timeout occurred.");
 
-                state.Socket.EndConnect(result);
+                _socket.EndConnect(result);
                 result.AsyncWaitHandle.Close();
 
                 // OnPortOpened is only raised when the connect has succeeded, and it reports the
@@ -190,9 +188,9 @@ namespace Ralnevan.Comm.Ports
                     }
 
                     // Create async state for receiving data:
-                    AsyncState recieveState = new AsyncState(_socket);
-                    _socket.BeginReceive(recieveState.Buffer, 0, recieveState.Buffer.Length, SocketFlags.None,
-                        new AsyncCallback(ReadCallback), recieveState);
+                    AsyncState receiveState = new AsyncState(_socket);
+                    _socket.BeginReceive(receiveState.Buffer, 0, receiveState.Buffer.Length, SocketFlags.None,
+                        new AsyncCallback(ReadCallback), receiveState);
                 }
                 else
                 {
@@ -279,9 +277,7 @@ namespace Ralnevan.Comm.Ports
         /// </summary>
         public static Network.ClientInfoCollection GetPortNames(IPAddress localHost)
         {
-            var cs = new Network.ClientScanner();
-            var t = cs.Scan(localHost, 2500);
-            return t;
+            return new Network.ClientScanner().Scan(localHost, 2500);
         }
     }
 }

@@ -324,11 +324,9 @@ namespace Ralnevan.Comm.Protocol
             // A message with no data is just the seven-byte header, with no CRC.
             if ( CommandData != null && CommandData.Length > 0 )
             {
-                int CRC = 0;
-
                 // CRC-16 CCITT starting from zero, computed over the data only. It is written as
                 // four uppercase hex digits between the header and the data.
-                CRC = new CRC16Ccitt( CRC16Ccitt.InitialCrcValue.Zeros ).ComputeChecksum( CommandData );
+                int CRC = new CRC16Ccitt( CRC16Ccitt.InitialCrcValue.Zeros ).ComputeChecksum( CommandData );
 
                 msg.AddRange( Encoding.UTF8.GetBytes( String.Format( "{0:X4}", CRC ) ) );
                 msg.AddRange( CommandData );
@@ -355,9 +353,8 @@ namespace Ralnevan.Comm.Protocol
         /// <returns>The reply pattern that should be received in response to the message represented by this object.</returns>
         internal string[] GetExpectedReplyPattern()
         {
-            Message msg = this;
             List<string> reply = new List<string>();
-            switch (msg.Command)
+            switch (Command)
             {
                 case Command.RequestVersion:
                     // In each pattern, group 1 is the reply CRC and group 2 the payload. A second

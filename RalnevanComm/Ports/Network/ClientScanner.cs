@@ -58,8 +58,8 @@ namespace Ralnevan.Comm.Ports.Network
         }
 
         /// <summary>
-        /// Carries what a listener thread needs. The same instance is handed to both listener
-        /// threads, and DoScan clears IPv6 before starting the IPv4 thread.
+        /// Carries what a listener thread needs. Each listener thread gets an instance of its own,
+        /// and only the IPv6 one has IPv6 set.
         /// </summary>
         public class ListenerData
         {
@@ -149,19 +149,13 @@ namespace Ralnevan.Comm.Ports.Network
 
             ListenerData data = (ListenerData)oListenerData;
 
-            ClientFoundCallback callback = data.Callback;
-
             StateObject state = new StateObject();
 
             try
             {
-                EndPoint deviceEndpoint;
-
                 if (data.IPv6)
                 {
-                    MulticastOption options = new MulticastOption(IPAddress.Parse(GROUP_IP), data.Interface6Index);
-
-                    IPv6MulticastOption memberShip = new IPv6MulticastOption(options.Group, (long)options.InterfaceIndex);
+                    IPv6MulticastOption memberShip = new IPv6MulticastOption(IPAddress.Parse(GROUP_IP), data.Interface6Index);
 
                     listener = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp);
 
@@ -169,8 +163,7 @@ namespace Ralnevan.Comm.Ports.Network
                     // DoScan binds to the same port.
                     listener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
-                    IPEndPoint localTempEP = new IPEndPoint(IPAddress.IPv6Any, ClientScanner.GROUP_PORT);
-                    listener.Bind(localTempEP);
+                    listener.Bind(new IPEndPoint(IPAddress.IPv6Any, ClientScanner.GROUP_PORT));
 
                     listener.EnableBroadcast = true;
 
@@ -178,9 +171,7 @@ namespace Ralnevan.Comm.Ports.Network
                     // this socket.
                     listener.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.AddMembership, memberShip);
 
-                    IPEndPoint ipv6TempEP = new IPEndPoint(IPAddress.IPv6Any, ClientScanner.GROUP_PORT);
-                    deviceEndpoint = ipv6TempEP;
-                    state.remoteEP = deviceEndpoint;
+                    state.remoteEP = new IPEndPoint(IPAddress.IPv6Any, ClientScanner.GROUP_PORT);
                     state.messageSize = MSG_SIZE_IPV6;
                     state.isIPv6 = true;
                 }
@@ -193,15 +184,13 @@ namespace Ralnevan.Comm.Ports.Network
 
                     listener.Bind(new IPEndPoint(IPAddress.Any, GROUP_PORT));
 
-                    IPEndPoint ipv4TempEP = new IPEndPoint(IPAddress.Any, GROUP_PORT);
-                    deviceEndpoint = ipv4TempEP;
-                    state.remoteEP = deviceEndpoint;
+                    state.remoteEP = new IPEndPoint(IPAddress.Any, GROUP_PORT);
                     state.messageSize = MSG_SIZE_IPV4;
                     state.isIPv6 = false;
                 }
 
                 state.workSocket = listener;
-                state.callbackMethod = callback;
+                state.callbackMethod = data.Callback;
 
                 // This receive is posted at the end of the try block. Any exception other than a
                 // thread abort is logged and closes the socket, which leaves no listener running
@@ -299,12 +288,10 @@ namespace Ralnevan.Comm.Ports.Network
                             byte[] send_buffer = System.Text.Encoding.ASCII.GetBytes("\x01lA");
 
                             ipv6Sender.EnableBroadcast = true;
-                            IPEndPoint localNetworkEP = new IPEndPoint(ipv6Addresses[0], ClientScanner.GROUP_PORT);
 
-                            ipv6Sender.Bind(localNetworkEP);
-                            IPEndPoint ep = new IPEndPoint(IPAddress.Parse(GROUP_IP), ClientScanner.GROUP_PORT);
+                            ipv6Sender.Bind(new IPEndPoint(ipv6Addresses[0], ClientScanner.GROUP_PORT));
                             Ralnevan.Log.Logger.WriteLineVerbose(String.Format("Ralnevan.Comm.Ports.Network.ClientScanner - Sending IPv6 multicast using local host '{0}'", ipv6Addresses[0].ToString()));
-                            ipv6Sender.SendTo(send_buffer, ep);
+                            ipv6Sender.SendTo(send_buffer, new IPEndPoint(IPAddress.Parse(GROUP_IP), ClientScanner.GROUP_PORT));
                         }
                         catch (SocketException socketEx)
                         {
@@ -333,10 +320,9 @@ namespace Ralnevan.Comm.Ports.Network
                         {
                             ipv4Sender.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.Broadcast, 1);
                             ipv4Sender.Bind(new IPEndPoint(listenData.IPv4Address, GROUP_PORT));
-                            IPEndPoint ipv4Local = new IPEndPoint(IPAddress.Broadcast, ClientScanner.GROUP_PORT);
                             Ralnevan.Log.Logger.WriteLineVerbose(String.Format("Ralnevan.Comm.Ports.Network.ClientScanner - Sending broadcast using local host '{0}'", ipv4Addresses[0].ToString()));
                             // This is the same three bytes as the IPv6 probe, built directly.
-                            ipv4Sender.SendTo(new byte[] { 0x01, (byte)'l', (byte)'A' }, ipv4Local);
+                            ipv4Sender.SendTo(new byte[] { 0x01, (byte)'l', (byte)'A' }, new IPEndPoint(IPAddress.Broadcast, ClientScanner.GROUP_PORT));
                         }
                         catch (SocketException socketEx)
                         {
@@ -638,21 +624,16 @@ namespace Ralnevan.Comm.Ports.Network
 
             finally
             {
-                EndPoint newep;
-
                 // continue the listener
                 if (state.isIPv6)
                 {
-                    IPEndPoint ep = new IPEndPoint(IPAddress.IPv6Any, ClientScanner.GROUP_PORT);
-                    newep = ep;
+                    state.remoteEP = new IPEndPoint(IPAddress.IPv6Any, ClientScanner.GROUP_PORT);
                 }
                 else
                 {
-                    IPEndPoint ep = new IPEndPoint(IPAddress.Any, 0);
-                    newep = ep;
+                    state.remoteEP = new IPEndPoint(IPAddress.Any, 0);
                 }
 
-                state.remoteEP = newep;
                 if (!state.isClosed)
                     listener.BeginReceiveFrom(state.buffer, 0, state.messageSize, SocketFlags.None, ref state.remoteEP, new AsyncCallback(ReceiveCallback), state);
             }
